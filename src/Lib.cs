@@ -23,8 +23,6 @@ using Microsoft.Win32;
 
 namespace Ralvaro
 {
-    public enum ButtonKind { Primary, Secondary, Danger }
-
     // WMI query helpers.
     public static class Wmi
     {
