@@ -70,15 +70,25 @@ namespace Ralvaro.Tests
         }
 
         [Fact]
-        public void CheckReportsRefusedServiceAsFailure()
+        public void CheckTellsOpenFromRefusedServices()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            ServiceResult open = BaglantiServis.Check("localhost", "127.0.0.1", port, string.Empty, string.Empty);
+            listener.Stop();
+            var web = new HttpListener();
+            web.Prefixes.Add("http://*:" + port + "/");
+            web.Start();
+            web.BeginGetContext(ar => { HttpListenerContext c = web.EndGetContext(ar); c.Response.StatusCode = 404; c.Response.Close(); }, null);
+            ServiceResult page = BaglantiServis.Check("localhost", "127.0.0.1", port, "http", "/durum");
+            web.Close();
 
             ServiceResult tcp = BaglantiServis.Check("localhost", "127.0.0.1", port, string.Empty, string.Empty);
             ServiceResult http = BaglantiServis.Check("localhost", "127.0.0.1", port, "http", "/durum");
+            Assert.Equal(RalvaroRt.D("\u0015\u0010"), open.State);
+            Assert.Equal(RalvaroRt.D("\u0015\u0010"), page.State);
+            Assert.Equal(404, page.HttpStatus);
             Assert.Equal(RalvaroRt.D(""), tcp.State);
             Assert.Equal("TCP", tcp.Protocol);
             Assert.Equal(RalvaroRt.D(""), http.State);
