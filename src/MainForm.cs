@@ -21,6 +21,7 @@ namespace Ralvaro
         private readonly FlatButton report = new FlatButton("Raporu aç", ButtonKind.Secondary, 110) { Enabled = false };
         private readonly ThinProgress progress = new ThinProgress { Dock = DockStyle.Top };
         private readonly TextBox log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BorderStyle = BorderStyle.None, Font = new Font(FontFamily.GenericMonospace, 9f), BackColor = Theme.P.Surface, ForeColor = Theme.P.Text };
+        private readonly List<Tool> visible = ToolRegistry.All.Where(t => t.Info.Group != ToolGroup.Hidden).ToList();
         private Tool selected;
         private CancellationTokenSource cts;
         private string lastReport;
@@ -40,7 +41,6 @@ namespace Ralvaro
             var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16) };
             content.Controls.AddRange(new Control[] { new BorderBox(log) { Dock = DockStyle.Fill }, new Panel { Dock = DockStyle.Top, Height = 12 }, progress, new Panel { Dock = DockStyle.Top, Height = 12 }, card });
 
-            List<Tool> visible = ToolRegistry.All.Where(t => t.Info.Group != ToolGroup.Hidden).ToList();
             var header = new Panel { Dock = DockStyle.Top, Height = 56, Padding = new Padding(16, 8, 16, 8) };
             header.Controls.AddRange(new Control[] { new Marquee(visible.Select(t => t.Short).ToArray()) { Dock = DockStyle.Fill }, new ImageLogo("logo.png", true) { Dock = DockStyle.Right, Width = 160 } });
 
@@ -65,8 +65,7 @@ namespace Ralvaro
         private void Filter(string query)
         {
             list.Controls.Clear();
-            foreach (var group in ToolRegistry.All.Where(t => t.Info.Group != ToolGroup.Hidden
-                && (t.Name.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0 || t.Short.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0)).GroupBy(t => t.Info.Group))
+            foreach (var group in visible.Where(t => t.Name.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0 || t.Short.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0).GroupBy(t => t.Info.Group))
             {
                 list.Controls.Add(new Label { Text = GroupNames[(int)group.Key].ToUpperInvariant(), AutoSize = false, Size = new Size(220, 26), TextAlign = ContentAlignment.BottomLeft, Font = Theme.F(8f, true), ForeColor = Theme.Side.Muted });
                 foreach (Tool tool in group)
