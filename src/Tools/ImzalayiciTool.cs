@@ -50,6 +50,7 @@ namespace Ralvaro.Tools
                         else
                             using (Process p = Process.Start(new ProcessStartInfo("sc.exe", "start " + name) { Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden }))
                                 p.WaitForExit();
+                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                         ctx.Info(percent, name + " hizmeti başlatıldı.");
                     }
                 }
