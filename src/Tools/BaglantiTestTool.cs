@@ -417,7 +417,7 @@ namespace Ralvaro.Tools
                 try
                 {
                     probe.Client = new TcpClient(AddressFamily.InterNetwork);
-                    probe.Async = probe.Client.BeginConnect(IPAddress.Parse(probe.IP), probe.Port, null, null);
+                    probe.Async = probe.Client.BeginConnect(IPAddress.Parse(probe.IP), probe.Port, ar => probe.Clock.Stop(), null);
                 }
                 catch (Exception ex)
                 {
@@ -652,7 +652,7 @@ namespace Ralvaro.Tools
 
         private static void CloseProbe(Probe probe)
         {
-            if (probe.Clock != null && probe.Clock.IsRunning) { probe.Ms = probe.Clock.ElapsedMilliseconds; probe.Clock.Stop(); }
+            if (probe.Clock != null) { probe.Clock.Stop(); probe.Ms = probe.Clock.ElapsedMilliseconds; }
             probe.Async = null;
             if (probe.Client != null) { try { probe.Client.Close(); } catch { } probe.Client = null; }
         }
