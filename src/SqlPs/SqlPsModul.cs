@@ -27,6 +27,7 @@ namespace Ralvaro.SqlPs
         private const int MaxEntries = 8000;
         private const string ShellIdKey = @"SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell";
         private const string PolicyGpoKey = @"SOFTWARE\Policies\Microsoft\Windows\PowerShell";
+        private static readonly string[] CodeFiles = { ".dll", ".exe", ".ps1", ".psm1", ".psd1", ".ps1xml", ".cdxml" };
 
         [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust", ExactSpelling = true, CharSet = CharSet.Unicode)]
         private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, IntPtr data);
@@ -589,6 +590,8 @@ namespace Ralvaro.SqlPs
                         throw;
                     if (resp != null && resp.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable && File.Exists(dest))
                         File.Delete(dest);
+                    if (resp != null)
+                        resp.Close();
                     lastError = ex;
                 }
                 catch (Exception ex)
@@ -749,6 +752,8 @@ namespace Ralvaro.SqlPs
                 .Concat(files)
                 .Distinct()
                 .Take(6)
+                .Concat(files.Where(f => CodeFiles.Contains(Path.GetExtension(f).ToLowerInvariant())))
+                .Distinct()
                 .ToList();
             foreach (string file in sample)
             {
