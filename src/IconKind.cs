@@ -1,8 +1,3 @@
-using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-
 namespace Ralvaro
 {
     /// <summary>

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Management;
 using System.Net;
 using System.IO;
-using System.IO.Compression;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Text;
@@ -15,9 +14,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Security.Principal;
 using System.Reflection;
-using System.ServiceProcess;
 using System.Globalization;
 using Microsoft.Win32;
 

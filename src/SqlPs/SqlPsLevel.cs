@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Management;
-using System.Windows.Forms;
-
 namespace Ralvaro.SqlPs
 {
     /// <summary>

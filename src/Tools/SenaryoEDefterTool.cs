@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Management;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Ralvaro.Tools
 {
