@@ -88,11 +88,11 @@ namespace Ralvaro.Tools
             {
                 Dictionary<string, object> o = Json.Obj(item);
                 if (o == null) continue;
-                Func<string, string> o2 = k => (Json.Str(o, k) ?? string.Empty).Replace(';', ',').Replace('\r', ' ').Replace('\n', ' ').Trim();
-                string host = o2(RalvaroRt.D("\u001B797\u001F;5"));
+                Func<string, string> field = k => (Json.Str(o, k) ?? string.Empty).Replace(';', ',').Replace('\r', ' ').Replace('\n', ' ').Trim();
+                string host = field(RalvaroRt.D("\u001B797\u001F;5"));
                 if (host.Length == 0) continue;
-                sb.Append(o2(RalvaroRt.D("\u0013?"))).Append(';').Append(host).Append(';').Append(o2(RalvaroRt.D("\u0013\u000B"))).Append(';').Append(o2(RalvaroRt.D("\n4*-"))).Append(';')
-                  .Append(o2(RalvaroRt.D("\u001B8122>1<"))).Append(';').Append(o2(RalvaroRt.D("\u00174<<"))).Append(';').Append(o2(RalvaroRt.D("\n)7-1431"))).Append(RalvaroRt.D("WQ"));
+                sb.Append(field(RalvaroRt.D("\u0013?"))).Append(';').Append(host).Append(';').Append(field(RalvaroRt.D("\u0013\u000B"))).Append(';').Append(field(RalvaroRt.D("\n4*-"))).Append(';')
+                  .Append(field(RalvaroRt.D("\u001B8122>1<"))).Append(';').Append(field(RalvaroRt.D("\u00174<<"))).Append(';').Append(field(RalvaroRt.D("\n)7-1431"))).Append(RalvaroRt.D("WQ"));
                 n++;
             }
             return n > 0 ? sb.ToString() : null;
@@ -248,7 +248,7 @@ namespace Ralvaro.Tools
                 return;
             }
 
-            if (txt.Length > 0 && txt[0] == 65279) txt = txt.Substring(1);
+            if (txt.Length > 0 && txt[0] == '\uFEFF') txt = txt.Substring(1);
             string firstLine = txt.Split(new[] { '\n' }, 2)[0].TrimEnd('\r');
             char delim = firstLine.IndexOf(';') >= 0 ? ';' : ',';
             List<string[]> table = BaglantiCsv.Parse(txt, delim);
@@ -409,9 +409,9 @@ namespace Ralvaro.Tools
                 }
             }
 
-            List<Probe> stubs = probes.Values.OrderBy(p => p.IP, StringComparer.CurrentCultureIgnoreCase).ThenBy(p => p.Port).ToList();
-            ctx.Info(35, string.Format(RalvaroRt.D(""), stubs.Count, tcpTargets.Count));
-            foreach (Probe probe in stubs)
+            List<Probe> sortedProbes = probes.Values.OrderBy(p => p.IP, StringComparer.CurrentCultureIgnoreCase).ThenBy(p => p.Port).ToList();
+            ctx.Info(35, string.Format(RalvaroRt.D(""), sortedProbes.Count, tcpTargets.Count));
+            foreach (Probe probe in sortedProbes)
             {
                 probe.Clock = Stopwatch.StartNew();
                 try
@@ -430,7 +430,7 @@ namespace Ralvaro.Tools
             int probesDone = 0;
             try
             {
-                foreach (Probe probe in stubs)
+                foreach (Probe probe in sortedProbes)
                 {
                     ctx.Cancel.ThrowIfCancellationRequested();
                     probesDone++;
@@ -459,13 +459,13 @@ namespace Ralvaro.Tools
                     }
                     finally { CloseProbe(probe); }
 
-                    int pct = 40 + (int)Math.Floor((50.0 * probesDone) / Math.Max(1, stubs.Count));
-                    string line = string.Format(RalvaroRt.D("ž?3zû%Ş=zƺ)z/x1.§19z9nd"), probesDone, stubs.Count, probe.State, probe.IP, probe.Port, probe.Ms);
+                    int pct = 40 + (int)Math.Floor((50.0 * probesDone) / Math.Max(1, sortedProbes.Count));
+                    string line = string.Format(RalvaroRt.D("ž?3zû%Ş=zƺ)z/x1.§19z9nd"), probesDone, sortedProbes.Count, probe.State, probe.IP, probe.Port, probe.Ms);
                     if (probe.State == RalvaroRt.D("\u0015\u0010")) ctx.Ok(pct, line);
                     else ctx.Info(pct, line);
                 }
             }
-            finally { foreach (Probe probe in stubs) CloseProbe(probe); }
+            finally { foreach (Probe probe in sortedProbes) CloseProbe(probe); }
 
             List<SvcRow> svcAll = RunServiceChecks(ctx, tcpTargets, probes, records);
             List<SvcRow> svcFails = svcAll.Where(x => x.Result.State == RalvaroRt.D("")).ToList();
