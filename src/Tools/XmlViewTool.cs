@@ -27,7 +27,7 @@ namespace Ralvaro.Tools
                 if (string.IsNullOrEmpty(path)) { ctx.Warn(5, RalvaroRt.D("")); return; }
             }
             path = path.Trim().Trim(new char[] { '"' });
-            string outputHtml = System.IO.Path.Combine(ctx.LogDir, ReportPrefix + RalvaroRt.D("\u0005") + ctx.Stamp + RalvaroRt.D(""));
+            string outputHtml = Path.Combine(ctx.LogDir, ReportPrefix + RalvaroRt.D("\u0005") + ctx.Stamp + RalvaroRt.D(""));
 
             try
             {
